@@ -64,7 +64,7 @@ internal static class Launcher
         throw new Exception("Titanfall 2 was not found in its Windows installation registry entry.");
     }
 
-    private static ProcessStartInfo Prepare(string game)
+    private static ProcessStartInfo Prepare(string game, bool check)
     {
         if (!File.Exists(Runtime))
             throw new Exception("KRVR's native runtime is missing. Install KRVR 2.x first.");
@@ -81,11 +81,15 @@ internal static class Launcher
         if (settings == null || settings.arguments == null || settings.vrArguments == null)
             throw new Exception("The mod's launch.json is incomplete.");
 
-        // The layer files are rewritten on every run, so changes to Support are always
-        // overwritten.
+        // The layer files are rewritten on every launch, so changes to Support are always
+        // overwritten. Check mode leaves them as they are, since an open session may have the layer
+        // loaded.
         Directory.CreateDirectory(Support);
-        Extract("StickFix.dll", Path.Combine(Support, "StickFix.dll"));
-        Extract("stickfix.json", Path.Combine(Support, "stickfix.json"));
+        if (!check)
+        {
+            Extract("StickFix.dll", Path.Combine(Support, "StickFix.dll"));
+            Extract("stickfix.json", Path.Combine(Support, "stickfix.json"));
+        }
 
         ProcessStartInfo info = new ProcessStartInfo();
         info.FileName = Path.Combine(profile, "tools", "crash_monitor.exe");
@@ -111,7 +115,12 @@ internal static class Launcher
         info.EnvironmentVariables["TF2VR_OPENXR"] = "1";
         info.EnvironmentVariables["XR_RUNTIME_JSON"] = Runtime;
         info.EnvironmentVariables["DISABLE_KRVR_LAYER"] = "1";
-        info.EnvironmentVariables["XR_API_LAYER_PATH"] = Support;
+        // Support is searched first, then any layer folders the user already set, so that the user's
+        // layers kept below are still found.
+        string existingPath = info.EnvironmentVariables["XR_API_LAYER_PATH"];
+        info.EnvironmentVariables["XR_API_LAYER_PATH"] = string.IsNullOrEmpty(existingPath)
+            ? Support
+            : Support + ";" + existingPath;
         // Any layers the user already enabled are kept, and the stick fix layer is added after
         // them.
         string existingLayers = info.EnvironmentVariables["XR_ENABLE_API_LAYERS"];
@@ -137,7 +146,7 @@ internal static class Launcher
                 Process.GetProcessesByName("Titanfall2VRLauncher").Length > 0))
                 throw new Exception("Close the existing Titanfall 2 session before using this launcher.");
 
-            ProcessStartInfo info = Prepare(game);
+            ProcessStartInfo info = Prepare(game, check);
             string guidance = "Game: " + game + "\r\nRuntime: " + Runtime + "\r\nLayer: " +
                 info.EnvironmentVariables["XR_ENABLE_API_LAYERS"] + "\r\nExecutable: " + info.FileName +
                 "\r\nArguments: " + info.Arguments + "\r\n";

@@ -129,9 +129,14 @@ public sealed class LauncherTests : IDisposable
     [Fact]
     public void RunningGameStopsALaunchButNotACheck()
     {
+        // The running game has the layer library loaded: its program is a link to StickFix.dll,
+        // which Linux, like Windows for a loaded library, refuses to overwrite.
+        string layer = Path.Combine(Support, "StickFix.dll");
         string game = Path.Combine(root, "Titanfall2");
-        File.Copy("/bin/sleep", game);
-        Run("chmod", "+x \"" + game + "\"", null);
+        Directory.CreateDirectory(Support);
+        File.Copy("/bin/sleep", layer);
+        Run("chmod", "+x \"" + layer + "\"", null);
+        Run("ln", "\"" + layer + "\" \"" + game + "\"", null);
         using (Process running = Process.Start(game, "60"))
         {
             try
